@@ -32,7 +32,7 @@ namespace AndorSDK3.Core
         public const int AT_HANDLE_SYSTEM = 1;
         public const int AT_HANDLE_UNINITIALISED = -1;
 
-        internal const int NotInitialised = 1, NotImplemented = 2, NotWritable = 5, OutOfRange = 6,
+        internal const int NotInitialised = 1, NotImplemented = 2, NotReadable = 4, NotWritable = 5, OutOfRange = 6,
             IndexNotAvailable = 7, NoData = 11, InvalidHandle = 12, TimedOut = 13, InvalidSize = 15;
 
         // One lock for the library, so the exposure worker can wait while other threads call.
@@ -131,7 +131,7 @@ namespace AndorSDK3.Core
                 Feature feature;
                 int rc = Lookup(hndl, name, kind, out feature);
                 if (rc == AT_SUCCESS && !feature.Readable())
-                    rc = NotImplemented;
+                    rc = NotReadable;
                 if (rc == AT_SUCCESS)
                     value = feature.Get();
                 return rc;
