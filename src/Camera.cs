@@ -1149,7 +1149,7 @@ namespace ASCOM.SDK3
             // The buffer length comes from the feature's own maximum string length rather than the
             // fixed 64 used elsewhere.
             AndorSDK3DeviceNativeWrapper.AT_GetStringMaxLength(hndl, feature, out maxLength);
-            StringBuilder value = new StringBuilder();
+            StringBuilder value = new StringBuilder(maxLength);
             AndorSDK3DeviceNativeWrapper.AT_GetEnumStringByIndex(hndl, feature, index, value, maxLength);
 
             return value.ToString();
@@ -1381,7 +1381,7 @@ namespace ASCOM.SDK3
 
         static string GetSoftwareVersion()
         {
-            StringBuilder value = new StringBuilder();
+            StringBuilder value = new StringBuilder(64);
             // Uses the system handle, so it does not need an open camera.
             AndorSDK3DeviceNativeWrapper.AT_GetString(AndorSDK3DeviceNativeWrapper.AT_HANDLE_SYSTEM, "SoftwareVersion", value, 64);
             return value.ToString();
@@ -1389,7 +1389,7 @@ namespace ASCOM.SDK3
 
         private string GetString(string feature)
         {
-            StringBuilder value = new StringBuilder();
+            StringBuilder value = new StringBuilder(64);
             // Reads at most 64 characters from this camera's handle.
             AndorSDK3DeviceNativeWrapper.AT_GetString(hndl, feature, value, 64);
             return value.ToString();
