@@ -987,7 +987,7 @@ namespace ASCOM.SDK3
                     throw new ASCOM.InvalidOperationException("Call to LastExposureStartTime before the first image has been taken!");
                 }
 
-                // Local time with no zone offset, to whole seconds.
+                // UTC with no zone suffix, to whole seconds.
                 string exposureStartString = exposureStart.ToString("yyyy-MM-ddTHH:mm:ss");
                 tl.LogMessage("LastExposureStartTime Get", exposureStartString.ToString());
                 return exposureStartString;
@@ -1250,9 +1250,9 @@ namespace ASCOM.SDK3
             // no image until the worker finishes this exposure.
             cameraImageReady = false;
 
-            // Local time, taken before the camera settings are written and before acquisition
-            // starts.
-            exposureStart = DateTime.Now;
+            // UTC, as the interface defines it, taken before the camera settings are written and
+            // before acquisition starts.
+            exposureStart = DateTime.UtcNow;
 
             AndorSDK3DeviceNativeWrapper.AT_SetFloat(hndl, "ExposureTime", Duration);
             // Binning is written before the AOI size and position, because those values are given

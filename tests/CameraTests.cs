@@ -27,6 +27,8 @@ public class CameraTests : IDisposable
     {
         Environment.SetEnvironmentVariable("SDK3_SIM_CAMERAS", null);
         Environment.SetEnvironmentVariable("SDK3_SIM_CAMERA_NAME", null);
+        Environment.SetEnvironmentVariable("TZ", null);
+        TimeZoneInfo.ClearCachedData();
         Camera.UnregisterASCOM(typeof(Camera));
         camera = new Camera();
     }
@@ -119,12 +121,15 @@ public class CameraTests : IDisposable
     public void ExposureGivesTheBinnedSubFrameWithTheLastRowFirst()
     {
         Connect();
-        DateTime before = DateTime.Now.AddSeconds(-1);
+        // A zone away from UTC, so that a local start time falls outside the UTC window.
+        Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
+        TimeZoneInfo.ClearCachedData();
+        DateTime before = DateTime.UtcNow.AddSeconds(-1);
         Expose(0.05, 2, 3, 10, 5, 100, 50);
         Assert.True(camera.ImageReady);
         Assert.Equal(0.05, camera.LastExposureDuration);
         DateTime start = DateTime.ParseExact(camera.LastExposureStartTime, "yyyy-MM-ddTHH:mm:ss", CultureInfo.InvariantCulture);
-        Assert.InRange(start, before, DateTime.Now);
+        Assert.InRange(start, before, DateTime.UtcNow);
 
         var image = (int[,])camera.ImageArray;
         var variant = (object[,])camera.ImageArrayVariant;
