@@ -380,14 +380,15 @@ namespace ASCOM.SDK3
 
         public short BinX
         {
-            // No range check is made here; StartExposure passes the value to AOIHBin unchanged.
+            // Both start at 1, the interface's default, for a client that never sets them. No
+            // range check is made here; StartExposure passes the value to AOIHBin unchanged.
             get; set;
-        }
+        } = 1;
 
         public short BinY
         {
             get; set;
-        }
+        } = 1;
 
         public double CCDTemperature
         {

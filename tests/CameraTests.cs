@@ -121,6 +121,14 @@ public class CameraTests : IDisposable
     public void ExposureGivesTheBinnedSubFrameWithTheLastRowFirst()
     {
         Connect();
+        // A client that sets no binning gets 1x1, and its sub-frame where it asked for it.
+        camera.StartX = 3;
+        camera.StartY = 2;
+        camera.NumX = camera.NumY = 2;
+        camera.StartExposure(0.01, true);
+        WaitIdle();
+        Assert.Equal(Simulated(0.01, 1, 1, 3, 2, 0, 1), ((int[,])camera.ImageArray)[0, 0]);
+
         // A zone away from UTC, so that a local start time falls outside the UTC window.
         Environment.SetEnvironmentVariable("TZ", "Asia/Kolkata");
         TimeZoneInfo.ClearCachedData();
