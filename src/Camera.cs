@@ -1276,9 +1276,10 @@ namespace ASCOM.SDK3
             // cameraState stays as it was and cameraImageReady stays false.
             if (rc == AndorSDK3DeviceNativeWrapper.AT_SUCCESS)
             {
+                // Set before the worker starts, so a frame that ends at once leaves the state idle.
+                cameraState = CameraStates.cameraExposing;
                 worker = new Thread(ExposeThread);
                 worker.Start(this);
-                cameraState = CameraStates.cameraExposing;
             }
             else tl.LogMessage("Error starting acquisition", rc.ToString());
         }
