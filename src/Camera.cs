@@ -1414,11 +1414,13 @@ namespace ASCOM.SDK3
                 string cameraName = GetString("CameraName");
                 // Stored values are positions in the mode lists, not SDK indices, and they are
                 // keyed by camera name so each model keeps its own settings. Missing values
-                // default to the first entry, and the noise filter defaults to on.
+                // default to the first entry, the baseline clamp keeps the camera's own setting
+                // and the noise filter defaults to on.
                 ShutterMode = Convert.ToInt16(driverProfile.GetValue(driverID, ElectronicShutteringMode, cameraName, "0"));
                 TriggerMode = Convert.ToInt16(driverProfile.GetValue(driverID, TrigMode, cameraName, "0"));
                 ReadoutMode = Convert.ToInt16(driverProfile.GetValue(driverID, PixelReadoutRate, cameraName, "0"));
                 DynamicRange = Convert.ToInt16(driverProfile.GetValue(driverID, SimplePreAmpGainControl, cameraName, "0"));
+                BaselineClamp = Convert.ToBoolean(driverProfile.GetValue(driverID, BaselineClampSwitch, cameraName, BaselineClamp.ToString()));
                 SpuriousNoiseFilter = Convert.ToBoolean(driverProfile.GetValue(driverID, SpuriousNoiseFilterSwitch, cameraName, "True"));
             }
         }
