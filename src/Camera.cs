@@ -259,7 +259,8 @@ namespace ASCOM.SDK3
 
                     hndl = AndorSDK3DeviceNativeWrapper.AT_HANDLE_UNINITIALISED;
                     // Only camera index 0 is opened. With no camera present the handle stays
-                    // uninitialised and Connected stays false without an exception.
+                    // uninitialised, both libraries are finalised again and Connected stays false
+                    // without an exception.
                     if (cameraCount > 0)
                         AndorSDK3DeviceNativeWrapper.AT_Open(0, out hndl);
 
@@ -274,6 +275,11 @@ namespace ASCOM.SDK3
                         // previous session used.
                         CoolerOn = false;
                         SetCCDTemperature = 20;
+                    }
+                    else
+                    {
+                        AndorSDK3DeviceNativeWrapper.AT_FinaliseLibrary();
+                        AndorSDK3UtilityNativeWrapper.AT_FinaliseUtilityLibrary();
                     }
 
                     tl.LogMessage("Connected Set", "Connecting to camera");
