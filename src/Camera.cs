@@ -255,7 +255,7 @@ namespace ASCOM.SDK3
                     AndorSDK3UtilityNativeWrapper.AT_InitialiseUtilityLibrary();
 
                     long cameraCount;
-                    AndorSDK3DeviceNativeWrapper.AT_GetInt((int)AndorSDK3DeviceNativeWrapper.AT_HANDLE_SYSTEM, "DeviceCount", out cameraCount);
+                    AndorSDK3DeviceNativeWrapper.AT_GetInt(AndorSDK3DeviceNativeWrapper.AT_HANDLE_SYSTEM, "DeviceCount", out cameraCount);
 
                     hndl = AndorSDK3DeviceNativeWrapper.AT_HANDLE_UNINITIALISED;
                     // Only camera index 0 is opened. With no camera present the handle stays
@@ -634,9 +634,9 @@ namespace ASCOM.SDK3
 
                 // A substring match, so any name that contains one of these words counts,
                 // including longer model names.
-                if (cameraName.ToString().Contains("Sona") ||
-                    cameraName.ToString().Contains("Marana") ||
-                    cameraName.ToString().Contains("Balor4k"))
+                if (cameraName.Contains("Sona") ||
+                    cameraName.Contains("Marana") ||
+                    cameraName.Contains("Balor4k"))
                     return true;
 
                 return false;
@@ -910,7 +910,7 @@ namespace ASCOM.SDK3
                     {
                         // Uses the same row reversal as ImageArray, but each pixel is boxed as an
                         // object for the variant form.
-                        imageArray[col, row] = (int)(lastImage[((rows - 1 - row) * cols) + col]);
+                        imageArray[col, row] = lastImage[((rows - 1 - row) * cols) + col];
                     }
                 }
 
@@ -996,7 +996,7 @@ namespace ASCOM.SDK3
 
                 // UTC with no zone suffix, to whole seconds.
                 string exposureStartString = exposureStart.ToString("yyyy-MM-ddTHH:mm:ss");
-                tl.LogMessage("LastExposureStartTime Get", exposureStartString.ToString());
+                tl.LogMessage("LastExposureStartTime Get", exposureStartString);
                 return exposureStartString;
             }
         }
