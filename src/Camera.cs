@@ -727,7 +727,7 @@ namespace ASCOM.SDK3
         {
             get
             {
-                ArrayList s1 = new ArrayList();
+                ArrayList modes = new ArrayList();
 
                 // Rebuilt on every read so it matches the current availability. The setters rely
                 // on it being in the same order as the names returned.
@@ -745,12 +745,12 @@ namespace ASCOM.SDK3
                     if (isAvailable > 0)
                     {
                         AndorSDK3DeviceNativeWrapper.AT_GetEnumStringByIndex(hndl, TrigMode, x, enumString, 64);
-                        s1.Add(enumString.ToString());
+                        modes.Add(enumString.ToString());
                         triggerModeSettings.Add(x);
                     }
                 }
 
-                return s1;
+                return modes;
             }
         }
 
@@ -772,7 +772,7 @@ namespace ASCOM.SDK3
         {
             get
             {
-                ArrayList s1 = new ArrayList();
+                ArrayList modes = new ArrayList();
 
                 // Unlike the trigger and readout lists, every index is listed without an
                 // availability check, so each position equals its SDK index.
@@ -785,11 +785,11 @@ namespace ASCOM.SDK3
                 {
                     StringBuilder enumString = new StringBuilder(64, 64);
                     AndorSDK3DeviceNativeWrapper.AT_GetEnumStringByIndex(hndl, SimplePreAmpGainControl, x, enumString, 64);
-                    s1.Add(enumString.ToString());
+                    modes.Add(enumString.ToString());
                     dynamicRangeSettings.Add(x);
                 }
 
-                return s1;
+                return modes;
             }
         }
 
@@ -811,7 +811,7 @@ namespace ASCOM.SDK3
         {
             get
             {
-                ArrayList s1 = new ArrayList();
+                ArrayList modes = new ArrayList();
 
                 shutterModeSettings = new List<int>();
 
@@ -824,18 +824,18 @@ namespace ASCOM.SDK3
                     {
                         StringBuilder enumString = new StringBuilder(64, 64);
                         AndorSDK3DeviceNativeWrapper.AT_GetEnumStringByIndex(hndl, ElectronicShutteringMode, x, enumString, 64);
-                        s1.Add(enumString.ToString());
+                        modes.Add(enumString.ToString());
                         shutterModeSettings.Add(x);
                     }
                 }
                 else
                 {
-                    s1.Add("No Shutter");
+                    modes.Add("No Shutter");
                     // The placeholder entry maps to -1 rather than to a real SDK index.
                     shutterModeSettings.Add(-1);
                 }
 
-                return s1;
+                return modes;
             }
         }
 
@@ -1106,7 +1106,7 @@ namespace ASCOM.SDK3
         {
             get
             {
-                ArrayList s1 = new ArrayList();
+                ArrayList modes = new ArrayList();
 
                 readoutModeSettings = new List<int>();
 
@@ -1121,12 +1121,12 @@ namespace ASCOM.SDK3
                     {
                         StringBuilder enumString = new StringBuilder(64, 64);
                         AndorSDK3DeviceNativeWrapper.AT_GetEnumStringByIndex(hndl, PixelReadoutRate, x, enumString, 64);
-                        s1.Add(enumString.ToString());
+                        modes.Add(enumString.ToString());
                         readoutModeSettings.Add(x);
                     }
                 }
 
-                return s1;
+                return modes;
             }
         }
 
@@ -1187,17 +1187,17 @@ namespace ASCOM.SDK3
             else
             {
                 AndorSDK3DeviceNativeWrapper.AT_SetBool(hndl, "SensorCooling", 1);
-                int value = 0;
+                int isWritable = 0;
                 // TemperatureControl offers a list of setpoints, so the listed entry nearest to
                 // the request is chosen.
-                AndorSDK3DeviceNativeWrapper.AT_IsWritable(hndl, TemperatureCtrl, out value);
-                if (value == 1)
+                AndorSDK3DeviceNativeWrapper.AT_IsWritable(hndl, TemperatureCtrl, out isWritable);
+                if (isWritable == 1)
                 {
                     int numTemps = 0;
                     AndorSDK3DeviceNativeWrapper.AT_GetEnumCount(hndl, TemperatureCtrl, out numTemps);
                     // 999 is only a starting bound. With no entries, index 0 is still written.
                     double minTempDiff = 999;
-                    int minTempDiffValue = 0;
+                    int minTempDiffIndex = 0;
                     string minTempDiffString = "";
                     for (int x = 0; x < numTemps; x++)
                     {
@@ -1219,12 +1219,12 @@ namespace ASCOM.SDK3
                         if (d < minTempDiff)
                         {
                             minTempDiff = d;
-                            minTempDiffValue = x;
+                            minTempDiffIndex = x;
                             minTempDiffString = enumString.ToString();
                         }
                     }
                     tl.LogMessage("CoolerUpdate Set ", "Requested " + _SetCCDTemperature + " Actual " + minTempDiffString);
-                    AndorSDK3DeviceNativeWrapper.AT_SetEnumIndex(hndl, TemperatureCtrl, minTempDiffValue);
+                    AndorSDK3DeviceNativeWrapper.AT_SetEnumIndex(hndl, TemperatureCtrl, minTempDiffIndex);
                 }
                 else
                 {
